@@ -812,7 +812,9 @@ internal static class Program
         foreach (var part in parts)
         {
             var value = part.Trim();
-            if (!Uri.TryCreate(value, UriKind.Absolute, out var uri))
+            // Uri cannot parse the wildcard hosts * and +, so they are checked as 0.0.0.0, which is
+            // also how the host binds them.
+            if (!Uri.TryCreate(value.Replace("://*:", "://0.0.0.0:").Replace("://+:", "://0.0.0.0:"), UriKind.Absolute, out var uri))
             {
                 error = "无法解析的地址：" + value;
                 return false;
