@@ -142,6 +142,10 @@ public class ServerTests
         await Refused(server.Upload(clip, "a.mp4", "wrong"), HttpStatusCode.Unauthorized, "Token 缺失或错误");
         await Refused(server.Upload(clip, "a.mov"), HttpStatusCode.BadRequest, "只允许上传 .mp4");
         await Refused(server.Upload(Path.Combine(server.Folder, "appsettings.json"), "a.mp4"), HttpStatusCode.BadRequest, "不是有效的 MP4");
+        // ffmpeg writes moov last, so a cut-off upload has none.
+        var cut = Path.Combine(server.Folder, "cut.mp4");
+        File.WriteAllBytes(cut, File.ReadAllBytes(clip).Take(4000).ToArray());
+        await Refused(server.Upload(cut, "a.mp4"), HttpStatusCode.BadRequest, "缺少 moov");
         await Refused(server.Upload(TestServer.Clip("mpeg4", 3), "a.mp4"), HttpStatusCode.BadRequest, "必须是 H.264，当前为 MPEG4");
         await Refused(server.Upload(TestServer.Clip("libx264", 32), "a.mp4"), HttpStatusCode.BadRequest, "视频过长：约 32.0 秒");
 

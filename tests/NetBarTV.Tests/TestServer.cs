@@ -159,7 +159,7 @@ internal sealed class TestServer : IDisposable
         return started;
     }
 
-    private static int FreePort()
+    public static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
