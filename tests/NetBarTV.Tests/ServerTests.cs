@@ -24,10 +24,14 @@ public class ServerTests
             await Refused(server.Get("/api/v1/admin/status", Admin), HttpStatusCode.Unauthorized, "未配置管理员 Token");
         }
         // Each source is used only when the one before it is missing.
-        using (new TestServer("--urls=http://*:{port}", 0, "ASPNETCORE_URLS=nonsense"))
-        using (new TestServer("", 0, "ASPNETCORE_URLS={url}", "NETBARTV_URLS=nonsense"))
-        using (new TestServer("", 0, "NETBARTV_URLS=http://+:{port}"))
+        using (var wildcard = new TestServer("--urls=http://*:{port}", 0, "ASPNETCORE_URLS=nonsense"))
+        using (var aspnet = new TestServer("", 0, "ASPNETCORE_URLS={url}", "NETBARTV_URLS=nonsense"))
+        using (var netbartv = new TestServer("", 0, "NETBARTV_URLS=http://+:{port}"))
         {
+            foreach (var server in new[] { wildcard, aspnet, netbartv })
+            {
+                Assert.Equal(HttpStatusCode.OK, (await server.Get("/api/v1/health")).Status);
+            }
         }
     }
 

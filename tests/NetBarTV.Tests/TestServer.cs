@@ -41,7 +41,8 @@ internal sealed class TestServer : IDisposable
         }
         process = Start(Path.Combine(Folder, "NetBarTV.Server.exe"), Fill(arguments), output,
             new[] { "NETBARTV_AGENT_TOKEN=" + AgentToken, "NETBARTV_ADMIN_TOKEN=" + AdminToken }.Concat(environment.Select(Fill)).ToArray());
-        for (var tries = 0; Get("/api/v1/health").Result.Status != HttpStatusCode.OK; tries++)
+        // The server logs its address once the listener has bound it; a taken port ends the process.
+        for (var tries = 0; !Output.Contains("实际监听地址"); tries++)
         {
             Assert.False(process.HasExited || tries > 100, "server did not start: " + Output);
             Thread.Sleep(200);
