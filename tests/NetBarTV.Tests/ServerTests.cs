@@ -226,6 +226,15 @@ public class ServerTests
         }
     }
 
+    [Fact]
+    public async Task RootServesTheBoardPage()
+    {
+        using var server = new TestServer();
+        using var response = await TestServer.Http.GetAsync(server.BaseUrl + "/");
+        Assert.Equal("text/html; charset=utf-8", response.Content.Headers.ContentType.ToString());
+        Assert.Equal(File.ReadAllText(Path.Combine(TestServer.Root, "002_NetBarTVServer", "wwwroot", "index.html")), await response.Content.ReadAsStringAsync());
+    }
+
     private static async Task Refused(Task<(HttpStatusCode Status, JsonElement Json)> call, HttpStatusCode status, string error)
     {
         var (actual, json) = await call;
