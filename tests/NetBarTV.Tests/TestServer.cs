@@ -80,16 +80,9 @@ internal sealed class TestServer : IDisposable
             var pair = header.Split(new[] { ": " }, 2, StringSplitOptions.None);
             request.Headers.TryAddWithoutValidation(pair[0], pair[1]);
         }
-        try
-        {
-            using var response = await Http.SendAsync(request);
-            var body = await response.Content.ReadAsStringAsync();
-            return (response.StatusCode, body.StartsWith("{") ? JsonDocument.Parse(body).RootElement : default);
-        }
-        catch (HttpRequestException)
-        {
-            return (0, default);
-        }
+        using var response = await Http.SendAsync(request);
+        var body = await response.Content.ReadAsStringAsync();
+        return (response.StatusCode, body.StartsWith("{") ? JsonDocument.Parse(body).RootElement : default);
     }
 
     public Task<(HttpStatusCode Status, JsonElement Json)> Report(string json, string token = AgentToken) =>
