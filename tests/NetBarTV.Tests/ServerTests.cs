@@ -1,9 +1,11 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -51,6 +53,41 @@ public class ServerTests
             Assert.Contains("启动失败：监听地址无效。", output);
             Assert.Contains(reason, output);
         }
+    }
+
+    [Fact]
+    public void CtrlCOnATerminalStopsWithCode0()
+    {
+        // Mono raises Ctrl+C only for a program on a terminal, so script gives the server one.
+        var exe = Path.Combine(TestServer.BuildOutput("002_NetBarTVServer"), "NetBarTV.Server.exe");
+        var info = new ProcessStartInfo("script", $"-qefc \"mono '{exe}' --urls http://127.0.0.1:{TestServer.FreePort()}\" /dev/null")
+        {
+            UseShellExecute = false,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true
+        };
+        using var script = Process.Start(info)!;
+        var output = new StringBuilder();
+        script.OutputDataReceived += (_, e) =>
+        {
+            lock (output) output.AppendLine(e.Data);
+        };
+        script.BeginOutputReadLine();
+        string Text()
+        {
+            lock (output) return output.ToString();
+        }
+        for (var tries = 0; !Text().Contains("实际监听地址"); tries++)
+        {
+            Assert.False(script.HasExited || tries > 100, "server did not start: " + Text());
+            Thread.Sleep(200);
+        }
+
+        script.StandardInput.Write('\u0003');
+        script.StandardInput.Flush();
+        Assert.True(script.WaitForExit(10000), "server did not stop: " + Text());
+        Assert.Equal(0, script.ExitCode);
+        Assert.DoesNotContain("Exception", Text());
     }
 
     [Fact]

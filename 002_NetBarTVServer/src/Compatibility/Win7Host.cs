@@ -82,13 +82,13 @@ public RouteRegistration MapPost(string path,Func<HttpContext,Task<IResult>> act
 public async Task RunAsync(){
 using var listener=new HttpListener();using var stop=new CancellationTokenSource();foreach(var url in Urls){var uri=new Uri(url.Replace("http://*:","http://0.0.0.0:").Replace("http://+:","http://0.0.0.0:"));listener.Prefixes.Add(uri.Scheme+"://"+(uri.Host=="0.0.0.0"?"+":uri.Host=="::"?"+":uri.Host)+":"+uri.Port+"/");}
 // Setting Cancel keeps the process alive so the finally blocks run. Stopping the listener wakes
-// GetContextAsync, which then throws HttpListenerException.
+// GetContextAsync, which then throws HttpListenerException (ObjectDisposedException under Mono).
 ConsoleCancelEventHandler cancel=(_,args)=>{args.Cancel=true;stop.Cancel();listener.Stop();};Console.CancelKeyPress+=cancel;var slots=new SemaphoreSlim(16);var upload=new SemaphoreSlim(1);
 // Waiting on a slot before starting the task pauses accepting at 16 requests in flight. For the
 // video upload path, the 60-second limit covers both the wait for the single upload slot and the
 // whole request.
 try{listener.Start();Lifetime.Started.Cancel();while(!stop.IsCancellationRequested){HttpListenerContext incoming;try{incoming=await listener.GetContextAsync();}
-catch(HttpListenerException){if(stop.IsCancellationRequested)return;throw;}await slots.WaitAsync(stop.Token);_=Task.Run(async()=>{var admitted=false;var linked=CancellationTokenSource.CreateLinkedTokenSource(stop.Token);try{if(incoming.Request.Url.AbsolutePath=="/api/v1/admin/videos"){linked.CancelAfter(TimeSpan.FromSeconds(60));await upload.WaitAsync(linked.Token);admitted=true;}
+catch(HttpListenerException){if(stop.IsCancellationRequested)return;throw;}catch(ObjectDisposedException){if(stop.IsCancellationRequested)return;throw;}try{await slots.WaitAsync(stop.Token);}catch(OperationCanceledException){try{incoming.Response.Abort();}catch{}return;}_=Task.Run(async()=>{var admitted=false;var linked=CancellationTokenSource.CreateLinkedTokenSource(stop.Token);try{if(incoming.Request.Url.AbsolutePath=="/api/v1/admin/videos"){linked.CancelAfter(TimeSpan.FromSeconds(60));await upload.WaitAsync(linked.Token);admitted=true;}
 // Closing the input stream and aborting the response are what break a read or write that is
 // blocked when the token fires.
 var registration=linked.Token.Register(()=>{try{incoming.Request.InputStream.Close();incoming.Response.Abort();}catch{}});try{var context=new HttpContext(incoming,linked.Token,Services.Json.SerializerOptions);Func<Task> terminal=()=>Dispatch(context);if(middleware!=null)await middleware(context,terminal);else await terminal();}
