@@ -563,6 +563,12 @@ internal static class Program
         }
         catch (IOException ioEx)
         {
+            // tempPath is null only after the move, so the moved video and its poster are removed.
+            if (tempPath == null)
+            {
+                TryDelete(finalPath);
+                TryDelete(finalPoster);
+            }
             return Results.Json(new { error = "文件写入失败：" + ioEx.Message }, 500);
         }
         finally
