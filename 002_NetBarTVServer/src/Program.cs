@@ -831,7 +831,8 @@ internal static class Program
                 error = "只支持 http/https：" + value;
                 return false;
             }
-            if (uri.IsDefaultPort || uri.Port < 1 || uri.Port > 65535)
+            // IsDefaultPort is also true for an explicit :80 or :443, so the written text decides.
+            if ((uri.IsDefaultPort && !value.TrimEnd('/').EndsWith(":" + uri.Port)) || uri.Port < 1 || uri.Port > 65535)
             {
                 error = "端口必须显式指定且在 1-65535 之间：" + value;
                 return false;
