@@ -618,7 +618,7 @@ namespace NetBarTV.ConsoleUI
 
             var host = _txtHost.Text.Trim();
             var port = (int)_numPort.Value;
-            var token = _txtToken.Text;
+            var token = _txtToken.Text.Trim();
 
             // This early return is outside the try/finally, so it has to clear _busy and re-enable
             // Test itself.
