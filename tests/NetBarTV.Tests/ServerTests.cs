@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -60,34 +59,15 @@ public class ServerTests
     {
         // Mono raises Ctrl+C only for a program on a terminal, so script gives the server one.
         var exe = Path.Combine(TestServer.BuildOutput("002_NetBarTVServer"), "NetBarTV.Server.exe");
-        var info = new ProcessStartInfo("script", $"-qefc \"mono '{exe}' --urls http://127.0.0.1:{TestServer.FreePort()}\" /dev/null")
-        {
-            UseShellExecute = false,
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true
-        };
-        using var script = Process.Start(info)!;
         var output = new StringBuilder();
-        script.OutputDataReceived += (_, e) =>
-        {
-            lock (output) output.AppendLine(e.Data);
-        };
-        script.BeginOutputReadLine();
-        string Text()
-        {
-            lock (output) return output.ToString();
-        }
-        for (var tries = 0; !Text().Contains("实际监听地址"); tries++)
-        {
-            Assert.False(script.HasExited || tries > 100, "server did not start: " + Text());
-            Thread.Sleep(200);
-        }
+        using var script = TestServer.Start("script", $"-qefc \"mono '{exe}' --urls http://127.0.0.1:{TestServer.FreePort()}\" /dev/null", output, new string[0], input: true);
+        TestServer.WaitUntilListening(script, output);
 
         script.StandardInput.Write('\u0003');
         script.StandardInput.Flush();
-        Assert.True(script.WaitForExit(10000), "server did not stop: " + Text());
+        Assert.True(script.WaitForExit(10000), "server did not stop: " + TestServer.Text(output));
         Assert.Equal(0, script.ExitCode);
-        Assert.DoesNotContain("Exception", Text());
+        Assert.DoesNotContain("Exception", TestServer.Text(output));
     }
 
     [Fact]

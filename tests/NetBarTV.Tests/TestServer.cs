@@ -41,12 +41,7 @@ internal sealed class TestServer : IDisposable
         }
         process = Start(Path.Combine(Folder, "NetBarTV.Server.exe"), Fill(arguments), output,
             new[] { "NETBARTV_AGENT_TOKEN=" + AgentToken, "NETBARTV_ADMIN_TOKEN=" + AdminToken }.Concat(environment.Select(Fill)).ToArray());
-        // The server logs its address once the listener has bound it; a taken port ends the process.
-        for (var tries = 0; !Output.Contains("实际监听地址"); tries++)
-        {
-            Assert.False(process.HasExited || tries > 100, "server did not start: " + Output);
-            Thread.Sleep(200);
-        }
+        WaitUntilListening(process, output);
     }
 
     public int Port { get; }
@@ -57,10 +52,7 @@ internal sealed class TestServer : IDisposable
 
     public string Highlights => Path.Combine(Folder, "wwwroot", "assets", "highlights");
 
-    public string Output
-    {
-        get { lock (output) return output.ToString(); }
-    }
+    public string Output => Text(output);
 
     public static HttpClient Http { get; } = new();
 
@@ -129,11 +121,28 @@ internal sealed class TestServer : IDisposable
         Directory.Delete(Folder, true);
     }
 
-    private static Process Start(string program, string arguments, StringBuilder text, string[] environment)
+    /// <summary>The server logs its address once the listener has bound it; a taken port ends the process.</summary>
+    public static void WaitUntilListening(Process server, StringBuilder output)
+    {
+        for (var tries = 0; !Text(output).Contains("实际监听地址"); tries++)
+        {
+            Assert.False(server.HasExited || tries > 100, "server did not start: " + Text(output));
+            Thread.Sleep(200);
+        }
+    }
+
+    public static string Text(StringBuilder output)
+    {
+        lock (output) return output.ToString();
+    }
+
+    /// <summary>Starts a program (an .exe under mono) with its output collected in text; input opens its standard input.</summary>
+    public static Process Start(string program, string arguments, StringBuilder text, string[] environment, bool input = false)
     {
         var info = new ProcessStartInfo(program.EndsWith(".exe") ? "mono" : program, program.EndsWith(".exe") ? $"\"{program}\" {arguments}" : arguments)
         {
             UseShellExecute = false,
+            RedirectStandardInput = input,
             RedirectStandardOutput = true,
             RedirectStandardError = true
         };
