@@ -563,7 +563,8 @@ internal static class Program
         }
         catch (IOException ioEx)
         {
-            // tempPath is null only after the move, so the moved video and its poster are removed.
+            // A null tempPath means the move is done, so the moved video and its poster are removed;
+            // before the temp file is named, finalPath is still null and nothing is deleted.
             if (tempPath == null)
             {
                 TryDelete(finalPath);
