@@ -102,7 +102,7 @@ internal sealed class TestServer : IDisposable
         using var run = Start(program, arguments, text, environment);
         Assert.True(run.WaitForExit(60000), program + " did not exit");
         run.WaitForExit();
-        return (run.ExitCode, text.ToString());
+        return (run.ExitCode, Text(text));
     }
 
     private string Fill(string text) => text.Replace("{url}", BaseUrl).Replace("{port}", Port.ToString());
