@@ -57,10 +57,11 @@ public class ServerTests
     [Fact]
     public void CtrlCOnATerminalStopsWithCode0()
     {
-        // Mono raises Ctrl+C only for a program on a terminal of a known type, so script gives the server one.
+        // Mono raises Ctrl+C only for a program on a terminal of a known type, so script gives the server one;
+        // exec leaves the server alone to take the Ctrl+C, whichever shell script runs the command with.
         var exe = Path.Combine(TestServer.BuildOutput("002_NetBarTVServer"), "NetBarTV.Server.exe");
         var output = new StringBuilder();
-        using var script = TestServer.Start("script", $"-qefc \"mono '{exe}' --urls http://127.0.0.1:{TestServer.FreePort()}\" /dev/null", output, new[] { "TERM=xterm" }, input: true);
+        using var script = TestServer.Start("script", $"-qefc \"exec mono '{exe}' --urls http://127.0.0.1:{TestServer.FreePort()}\" /dev/null", output, new[] { "TERM=xterm" }, input: true);
         TestServer.WaitUntilListening(script, output);
 
         script.StandardInput.Write('\u0003');
