@@ -10,7 +10,7 @@ public class InstallEngineTests
     [Fact]
     public void RefusalsPrintTheReasonAndExitWithCode2()
     {
-        var exe = Path.Combine(TestServer.BuildOutput("003_part"), "InstallEngine.exe");
+        var exe = Path.Combine(TestServer.BuildOutput("InstallEngine"), "InstallEngine.exe");
         var target = Path.Combine(Path.GetTempPath(), "netbartv-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(target);
         var payload = Path.Combine(target, "payload.zip");

@@ -39,7 +39,7 @@ public class ServerTests
     [Fact]
     public void BadListenAddressExitsWithCode2()
     {
-        var exe = Path.Combine(TestServer.BuildOutput("002_NetBarTVServer"), "NetBarTV.Server.exe");
+        var exe = Path.Combine(TestServer.BuildOutput("NetBarTV.Server"), "NetBarTV.Server.exe");
         foreach (var (address, reason) in new[]
                  {
                      ("http://127.0.0.1", "端口必须显式指定"), ("ftp://127.0.0.1:21", "只支持 http/https"),
@@ -59,7 +59,7 @@ public class ServerTests
     {
         // Mono raises Ctrl+C only for a program on a terminal of a known type, so script gives the server one;
         // exec leaves the server alone to take the Ctrl+C, whichever shell script runs the command with.
-        var exe = Path.Combine(TestServer.BuildOutput("002_NetBarTVServer"), "NetBarTV.Server.exe");
+        var exe = Path.Combine(TestServer.BuildOutput("NetBarTV.Server"), "NetBarTV.Server.exe");
         var output = new StringBuilder();
         using var script = TestServer.Start("script", $"-qefc \"exec mono '{exe}' --urls http://127.0.0.1:{TestServer.FreePort()}\" /dev/null", output, new[] { "TERM=xterm" }, input: true);
         TestServer.WaitUntilListening(script, output);
@@ -250,7 +250,7 @@ public class ServerTests
         using var server = new TestServer();
         using var response = await TestServer.Http.GetAsync(server.BaseUrl + "/");
         Assert.Equal("text/html; charset=utf-8", response.Content.Headers.ContentType.ToString());
-        Assert.Equal(File.ReadAllText(Path.Combine(TestServer.Root, "002_NetBarTVServer", "wwwroot", "index.html")), await response.Content.ReadAsStringAsync());
+        Assert.Equal(File.ReadAllText(Path.Combine(TestServer.Root, "NetBarTV.Server", "wwwroot", "index.html")), await response.Content.ReadAsStringAsync());
     }
 
     private static async Task Refused(Task<(HttpStatusCode Status, JsonElement Json)> call, HttpStatusCode status, string error)

@@ -30,7 +30,7 @@ internal sealed class TestServer : IDisposable
         BaseUrl = "http://127.0.0.1:" + Port;
         Folder = Path.Combine(Path.GetTempPath(), "netbartv-" + Guid.NewGuid().ToString("N"));
         // The program and its wwwroot pages; uploads from earlier runs in the build output stay there.
-        var build = BuildOutput("002_NetBarTVServer");
+        var build = BuildOutput("NetBarTV.Server");
         foreach (var folder in new[] { "", "wwwroot" }.Where(f => Directory.Exists(Path.Combine(build, f))))
         {
             Directory.CreateDirectory(Path.Combine(Folder, folder));
