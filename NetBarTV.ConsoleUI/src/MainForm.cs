@@ -381,9 +381,7 @@ namespace NetBarTV.ConsoleUI
             if (_selectedNeedsTranscode)
             {
                 _lblUploadResult.ForeColor = Color.FromArgb(170, 100, 0);
-                _lblUploadResult.Text = duration.HasValue && duration.Value > 30.5
-                    ? "检测到 " + codecText + " 编码，本公开候选暂不支持自动转码。请先准备 H.264、最长30秒的MP4。"
-                    : "检测到 " + codecText + " 编码，本公开候选暂不支持自动转码。请先准备 H.264、最长30秒的MP4。";
+                _lblUploadResult.Text = "检测到 " + codecText + " 编码，本公开候选暂不支持自动转码。请先准备 H.264、最长30秒的MP4。";
                 return;
             }
 
